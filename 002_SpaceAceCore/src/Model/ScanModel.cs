@@ -224,6 +224,29 @@ public sealed class ScanModel
             }
         }
 
+        /// <summary>Appends one node to every column and returns its index.</summary>
+        public int AddNode(int parent, string name, long ownLogical, long ownOnDisk, NodeFlags flags,
+            byte depth, int mtime)
+        {
+            ushort extId = ResolveExtId(name, flags);
+            byte[] nameBytes = Encoding.UTF8.GetBytes(name);
+            lock (_gate)
+            {
+                int idx = _parent.Count;
+                _parent.Add(parent);
+                _flags.Add((byte)flags);
+                _nameOffset.Add(_names.Count);
+                _nameLength.Add((ushort)nameBytes.Length);
+                _names.AddRange(nameBytes);
+                _extId.Add(extId);
+                _ownLogical.Add(ownLogical);
+                _ownOnDisk.Add(ownOnDisk);
+                _depth.Add(depth);
+                _mtime.Add(mtime);
+                return idx;
+            }
+        }
+
         private ushort ResolveExtId(string name, NodeFlags flags)
         {
             if ((flags & NodeFlags.Directory) != 0) return 0;

@@ -1,0 +1,7 @@
+namespace SpaceAce.Core.Scanning;
+
+/// <summary>How a scan reads the volume.</summary>
+public enum ScanMode
+{
+    Auto,
+}
