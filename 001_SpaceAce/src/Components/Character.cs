@@ -1,24 +1,15 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Ink;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Liquid;
 using Liquid.Components;
-using Liquid.Popup;
-using Liquid.Action;
-using Liquid.OS;
-using Liquid.OS.Animations;
 
 
 namespace SpaceAce.Components
 {
-	public delegate void CharacterEventHandler(object sender, CharacterEventArgs e);
-
 	public class Character : GameVisual
 	{
 		#region Fields

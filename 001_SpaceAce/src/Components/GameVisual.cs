@@ -1,10 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
@@ -12,16 +8,10 @@ using System.Collections.Generic;
 using System.Windows.Media.Imaging;
 using Liquid;
 using Liquid.Components;
-using Liquid.Popup;
-using Liquid.Action;
-using Liquid.OS;
-using Liquid.OS.Animations;
 
 
 namespace SpaceAce.Components
 {
-	public delegate void GameVisualEventHandler(object sender, GameVisualEventArgs e);
-
     public class GameVisual : Canvas
 	{
 		#region Fields

@@ -4,13 +4,10 @@ namespace SpaceAce.Components
     using System.Collections.Generic;
     using System.Windows;
     using System.Windows.Controls;
-    using System.Windows.Documents;
-    using System.Windows.Ink;
     using System.Windows.Media;
     using System.Windows.Media.Animation;
     using System.Windows.Media.Imaging;
     using Liquid;
-    using Liquid.Engines;
 
     /// <summary>
     /// Player ship: a looping animated Character that keeps a score and drags two 20-part exhaust
