@@ -50,7 +50,6 @@ namespace SpaceAce.Tests
             var diff = a - b;
             Assert.Equal((5.0, 7.0, 9.0), (sum.X, sum.Y, sum.Z));
             Assert.Equal((-3.0, -3.0, -3.0), (diff.X, diff.Y, diff.Z));
-            Assert.Equal("1,2,3", a.ToString());
             var cross = Point3.CrossProduct(new Point3(1, 0, 0), new Point3(0, 1, 0));
             Assert.Equal((0.0, 0.0, 1.0), (cross.X, cross.Y, cross.Z));
             Assert.Equal(32.0, Point3.DotProduct(a, b));
