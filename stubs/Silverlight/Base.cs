@@ -8,7 +8,6 @@ namespace System.Windows
         public Point(double x, double y) { this.X = x; this.Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public override string ToString() => FormattableString.Invariant($"{this.X},{this.Y}");
     }
 
     public struct Size
@@ -85,13 +84,11 @@ namespace System.Windows
     /// read-only values such as ActualWidth.</summary>
     public sealed class DependencyProperty
     {
-        internal DependencyProperty(string name, object defaultValue, Func<DependencyObject, object> read = null)
+        internal DependencyProperty(object defaultValue, Func<DependencyObject, object> read = null)
         {
-            this.Name = name;
             this.DefaultValue = defaultValue;
             this.Read = read;
         }
-        internal string Name { get; }
         internal object DefaultValue { get; }
         internal Func<DependencyObject, object> Read { get; }
     }

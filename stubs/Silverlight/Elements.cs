@@ -36,12 +36,12 @@ namespace System.Windows
 
     public class FrameworkElement : UIElement
     {
-        public static readonly DependencyProperty WidthProperty = new DependencyProperty("Width", double.NaN);
-        public static readonly DependencyProperty HeightProperty = new DependencyProperty("Height", double.NaN);
+        public static readonly DependencyProperty WidthProperty = new DependencyProperty(double.NaN);
+        public static readonly DependencyProperty HeightProperty = new DependencyProperty(double.NaN);
         /// <summary>Without layout the actual size is the set size, or 0.</summary>
-        public static readonly DependencyProperty ActualWidthProperty = new DependencyProperty("ActualWidth", 0.0,
+        public static readonly DependencyProperty ActualWidthProperty = new DependencyProperty(0.0,
             o => double.IsNaN(((FrameworkElement)o).Width) ? 0.0 : ((FrameworkElement)o).Width);
-        public static readonly DependencyProperty ActualHeightProperty = new DependencyProperty("ActualHeight", 0.0,
+        public static readonly DependencyProperty ActualHeightProperty = new DependencyProperty(0.0,
             o => double.IsNaN(((FrameworkElement)o).Height) ? 0.0 : ((FrameworkElement)o).Height);
 
         private ResourceDictionary _resources;
@@ -84,9 +84,9 @@ namespace System.Windows.Controls
 
     public class Canvas : Panel
     {
-        public static readonly DependencyProperty LeftProperty = new DependencyProperty("Left", 0.0);
-        public static readonly DependencyProperty TopProperty = new DependencyProperty("Top", 0.0);
-        public static readonly DependencyProperty ZIndexProperty = new DependencyProperty("ZIndex", 0);
+        public static readonly DependencyProperty LeftProperty = new DependencyProperty(0.0);
+        public static readonly DependencyProperty TopProperty = new DependencyProperty(0.0);
+        public static readonly DependencyProperty ZIndexProperty = new DependencyProperty(0);
 
         public static double GetLeft(UIElement element) => (double)element.GetValue(LeftProperty);
         public static void SetLeft(UIElement element, double value) => element.SetValue(LeftProperty, value);
@@ -108,8 +108,8 @@ namespace System.Windows.Controls
 
     public class Grid : Panel
     {
-        public static readonly DependencyProperty RowProperty = new DependencyProperty("Row", 0);
-        public static readonly DependencyProperty ColumnProperty = new DependencyProperty("Column", 0);
+        public static readonly DependencyProperty RowProperty = new DependencyProperty(0);
+        public static readonly DependencyProperty ColumnProperty = new DependencyProperty(0);
 
         public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
         public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();

@@ -15,7 +15,6 @@ namespace System.Windows.Media
         public byte G { get; set; }
         public byte B { get; set; }
         public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
-        public override string ToString() => $"#{this.A:X2}{this.R:X2}{this.G:X2}{this.B:X2}";
     }
 
     public class Brush : DependencyObject { }
@@ -65,7 +64,7 @@ namespace System.Windows.Media
 
     public class RectangleGeometry : Geometry
     {
-        public static readonly DependencyProperty RectProperty = new DependencyProperty("Rect", new Rect());
+        public static readonly DependencyProperty RectProperty = new DependencyProperty(new Rect());
         public Rect Rect { get => (Rect)this.GetValue(RectProperty); set => this.SetValue(RectProperty, value); }
     }
 
