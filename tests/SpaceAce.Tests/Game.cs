@@ -39,6 +39,9 @@ namespace SpaceAce.Tests
             Plugin.Start(new App(), Xap, new Dictionary<string, string>());
         }
 
+        /// <summary>Common reads the host when first used, so the first start must come before.</summary>
+        public static void Ready() { }
+
         /// <summary>A new plug-in instance with the init param "un" when a user is given, the
         /// game's statics as a fresh page load has them, and Common.Random seeded.</summary>
         public static MainPage Start(string user = null, int seed = 1)

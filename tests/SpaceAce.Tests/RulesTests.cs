@@ -11,6 +11,11 @@ namespace SpaceAce.Tests
 {
     public class MathRulesTests
     {
+        public MathRulesTests()
+        {
+            Game.Ready();
+        }
+
         [Fact]
         public void Common_MeasuresLinesAndWrapsAngles()
         {
