@@ -101,8 +101,9 @@ namespace SpaceAce.Tests
 
         private static Junk FallingJunk(MainPage page)
         {
-            Game.Until(() => page.On<Junk>().Any(j => j.Visibility == Visibility.Visible && j.Status == Status.Normal && j.y > 0));
-            return page.On<Junk>().First(j => j.Visibility == Visibility.Visible && j.Status == Status.Normal && j.y > 0);
+            Func<Junk, bool> falling = j => j.Visibility == Visibility.Visible && j.Status == Status.Normal && j.y > 0;
+            Game.Until(() => page.On<Junk>().Any(falling));
+            return page.On<Junk>().First(falling);
         }
 
         /// <summary>Ships that are dead are not hit, so the junk's way up stays free.</summary>
