@@ -62,6 +62,10 @@ namespace SpaceAce
         {
             Header.Children.Clear();
             Items.Children.Clear();
+            Header.RowDefinitions.Clear();
+            Header.ColumnDefinitions.Clear();
+            Items.RowDefinitions.Clear();
+            Items.ColumnDefinitions.Clear();
             // Resetting the cell counter here makes the staggered fade restart from the first
             // header cell.
             _storyboards.Clear();

@@ -876,7 +876,7 @@ namespace SpaceAce
                 this.GameBoard.Children.Add(b);
             }
             b.x = v.x + ((v.Width - b.TextWidth) * 0.5);
-            b.y = v.y + ((v.Height - b.TextWidth) * 0.5);
+            b.y = v.y + ((v.Height - b.TextHeight) * 0.5);
             b.ScaleTransform.ScaleX = scale;
             b.ScaleTransform.ScaleY = scale;
             b.z = 30;

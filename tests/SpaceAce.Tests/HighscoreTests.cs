@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using GameServer;
+using SpaceAce.Components;
 using Xunit;
 
 namespace SpaceAce.Tests
@@ -41,6 +43,11 @@ namespace SpaceAce.Tests
             // Every cell fades in, 12 ms after the one before it.
             Game.Frames(90);
             Assert.All(cells, c => Assert.Equal(1.0, c.Opacity));
+
+            // A rebuild starts the grids afresh.
+            table.Build(new List<Highscore>());
+            Assert.Equal((1, 4), (table.Header.RowDefinitions.Count, table.Header.ColumnDefinitions.Count));
+            Assert.Empty(table.Items.RowDefinitions);
         }
 
         [Fact]

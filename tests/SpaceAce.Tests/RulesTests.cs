@@ -186,6 +186,8 @@ namespace SpaceAce.Tests
             Assert.Equal(999, s.HitTest(new Point(5, 5), new Size(30, 10), 0, 3));
             Assert.Equal(-1, s.HitTest(new Point(50, 50), new Size(10, 10), 0, 3));
             Assert.Equal(1, s.HitTest(new Point(25, 5), new Size(10, 10), 1, 2));
+            // Another visual is tested where its transform puts it.
+            Assert.Equal(1, s.HitTest((UIElement)Box(5, 5, 10, 10), 0, 3));
 
             s.Rotation = 90;
             var turned = s.GetTransformedCollisionPoints(2, 1).Single();
@@ -217,14 +219,25 @@ namespace SpaceAce.Tests
             Assert.Equal(1, died);
         }
 
-        [Fact]
-        public void Character_DiesOnlyBelowZeroUnlessTheDeathIsCancelled()
+        private sealed class Walker : Character
         {
+            public Walker() : base(string.Empty, 0, 1) { }
+            public Point Next(Point dir) => this.GetNextPosition(dir, 0);
+        }
+
+        [Fact]
+        public void Character_MovesInCheckedStepsAndDiesAtZeroUnlessTheDeathIsCancelled()
+        {
+            var w = new Walker();
+            w.x = 10;
+            Assert.Equal(new Point(14, 0), w.Next(new Point(4, 0)));
+            w.CanCharacterMove += (s, e) => e.Cancel = e.NewPosition.X > 12;
+            Assert.Equal(new Point(12, 0), w.Next(new Point(4, 0)));
+
             var c = new Character(string.Empty, 0, 1);
-            c.WeaponHit(1.0);
+            c.WeaponHit(0.5);
             Assert.False(c.IsDead);
-            Assert.Equal(0.0, c.HP);
-            c.WeaponHit(0.01);
+            c.WeaponHit(0.5);
             Assert.True(c.IsDead);
             Assert.Equal(0.0, c.HP);
 
@@ -251,6 +264,9 @@ namespace SpaceAce.Tests
             bar.SetSize(new Size(8, 40));
             bar.Value = 0.25;
             Assert.Equal(new Rect(0, 30, 6, 40), ClipOf(bar));
+            bar.MaxValue = 100;
+            bar.Value = 50;
+            Assert.Equal(new Rect(0, 20, 6, 40), ClipOf(bar));
         }
 
         [Fact]
@@ -347,6 +363,10 @@ namespace SpaceAce.Tests
             ship.HP = 1.0;
             ship.UpdateHealth();
             Assert.Equal(0.95, bar.Value, 9);
+
+            // A pool recycles it through the base class, and it enters again.
+            ((GameVisual)ship).Recycle();
+            Assert.True(ship.IsEntering);
         }
 
         [Fact]

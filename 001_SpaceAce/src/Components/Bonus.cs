@@ -10,6 +10,7 @@ namespace SpaceAce.Components
         private int       _ticksTillGone;
 
         public double TextWidth { get { return _scoreText.ActualWidth; } }
+        public double TextHeight { get { return _scoreText.ActualHeight; } }
 
         /// <summary>
         /// The empty image name with 0 frames leaves the text block as the only content.

@@ -165,8 +165,8 @@ namespace SpaceAce.Components
 		{
 			this.HP -= strength;
 
-			// Death needs HP below zero, so a hit leaving exactly zero keeps the character alive.
-			if(this.HP < 0)
+			// A hit leaving zero or less health kills the character.
+			if(this.HP <= 0)
 			{
 				this.HP = 0;
 				Died();
@@ -240,12 +240,12 @@ namespace SpaceAce.Components
 
 			GameVisualEventArgs args;
 
-			// Four movement proposals are made per call; each adds a zero offset, so pos only
-			// changes if a CanCharacterMove handler edits the proposed point.
+			// Four movement proposals are made per call, each a quarter of dir, so a refused
+			// proposal stops the move part way.
 			for(int m = 0; m < 4; m++)
 			{
 				model = new Point(pos.X, pos.Y); // Propose new position to model
-				Point temp = new Point();
+				Point temp = new Point(dir.X * .25, dir.Y * .25);
 				
 				model.X += temp.X; // Apply new position to model
 				model.Y += temp.Y; // Apply new position to model

@@ -70,7 +70,7 @@ namespace SpaceAce.Components
         /// Restores every constructor default so a pooled ship starts entering again with a full
         /// drop timer.
         /// </summary>
-        public void Recycle() {
+        public override void Recycle() {
             base.Recycle();
             this.PlayState = PlayState.Forward;
             DropTime = 50;

@@ -190,6 +190,8 @@ namespace SpaceAce.Components
 		public virtual void Recycle()
 		{
 			this.CurrentFrame = 0;
+			this.PlayState = PlayState.Forward;
+			this.Wait = 0;
 			ScaleTransform.ScaleX = 1;
 			ScaleTransform.ScaleY = 1;
 			this.Rotation = 0;
@@ -533,6 +535,7 @@ namespace SpaceAce.Components
 			
 			if(element is GameVisual)
 			{				
+				pos = new Point((element as GameVisual).x, (element as GameVisual).y); // Game visuals are placed by their translate transform
 			    size = new Size((double)(element as GameVisual).GetValue(Canvas.WidthProperty), (double)(element as GameVisual).GetValue(Canvas.HeightProperty));
             }
             else

@@ -83,9 +83,8 @@ namespace SpaceAce.Components
             // 40, Value 0.25 and MaxValue 1, it shows from y=30 down.
             if (Height > Width)
             {
-                // The top offset is Height*(1-value)/MaxValue, so the fraction is correct only
-                // when MaxValue is 1; the strip width is fixed at 6.
-                _rect = new Rect(0, Height * (1 - _value) / MaxValue, 6, Height);
+                // The top offset is Height*(1-value/MaxValue); the strip width is fixed at 6.
+                _rect = new Rect(0, Height * (1 - _value / MaxValue), 6, Height);
             }
             else
             {

@@ -85,7 +85,7 @@ public sealed class ParallelScanner : IScanner
         var opts = new EnumerationOptions
         {
             RecurseSubdirectories = false,
-            IgnoreInaccessible = true,
+            IgnoreInaccessible = false, // a refused listing must throw to be counted as denied
             AttributesToSkip = FileAttributes.None,
             ReturnSpecialDirectories = false,
         };

@@ -106,17 +106,19 @@ public sealed class ScanCoordinator : IDisposable
                 _ = _ui.InvokeAsync(async () =>
                 {
                     // Cancels any running scan and stops watching, because a snapshot must not be
-                    // replaced by a live rescan or an auto-refresh.
+                    // replaced by a live rescan or an auto-refresh. Dropping _cts makes the old
+                    // scan non-current, so it posts nothing over the snapshot.
                     _cts?.Cancel();
+                    _cts = null;
                     DisposeWatcher();
                     _debounce.Change(Timeout.Infinite, Timeout.Infinite);
                     _scanning = false;
+                    // If the model could not be posted, the previous LastModel and root stay so
+                    // save and diff still refer to what the view shows.
+                    if (!await _bridge.PostModelAsync(model)) return;
                     _lastRoot = root;
                     IsSnapshot = true;
                     IsWholePc = string.Equals(root, WholePcRoot, StringComparison.Ordinal);
-                    // If the model could not be posted, the previous LastModel stays so save and
-                    // diff still refer to what the view shows.
-                    if (!await _bridge.PostModelAsync(model)) return;
                     LastModel = model;
                     _bridge.PostControl(new
                     {
