@@ -25,7 +25,7 @@ namespace SpaceAce
         private SolidColorBrush _rowBackground;
         private SolidColorBrush _altRowBackground;
         private SolidColorBrush _headerForeground;
-        private SolidColorBrush _RowForeground;
+        private SolidColorBrush _rowForeground;
         private SolidColorBrush _selectedForeground;
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace SpaceAce
             _altRowBackground   = new SolidColorBrush(Color.FromArgb(255, 131, 129, 126));
 
             _headerForeground   = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
-            _RowForeground      = new SolidColorBrush(Color.FromArgb(255, 240, 240, 240));
+            _rowForeground      = new SolidColorBrush(Color.FromArgb(255, 240, 240, 240));
             _selectedForeground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 0));
             
 
@@ -113,7 +113,7 @@ namespace SpaceAce
 
         public void AddRow(int rank, Highscore score, Brush background)
         {
-            SolidColorBrush foreground = _RowForeground;
+            SolidColorBrush foreground = _rowForeground;
             
             // Rows whose name equals the current player's name are drawn in the selected colour.
             if (score.Username == SpaceAce.Components.Common.Username)
@@ -177,23 +177,23 @@ namespace SpaceAce
             }
 
 
-            DoubleAnimation elapseBackground = new DoubleAnimation() { From = 0, To = 0.95 };
-            Storyboard.SetTarget(elapseBackground, border);
-            Storyboard.SetTargetProperty(elapseBackground, new PropertyPath("(UIElement.Opacity)"));
+            DoubleAnimation fadeBackground = new DoubleAnimation() { From = 0, To = 0.95 };
+            Storyboard.SetTarget(fadeBackground, border);
+            Storyboard.SetTargetProperty(fadeBackground, new PropertyPath("(UIElement.Opacity)"));
 
-            DoubleAnimation elapseText = new DoubleAnimation() { From = 0, To = 1.0 };
-            Storyboard.SetTarget(elapseText, text);
-            Storyboard.SetTargetProperty(elapseText, new PropertyPath("(UIElement.Opacity)"));
+            DoubleAnimation fadeText = new DoubleAnimation() { From = 0, To = 1.0 };
+            Storyboard.SetTarget(fadeText, text);
+            Storyboard.SetTargetProperty(fadeText, new PropertyPath("(UIElement.Opacity)"));
 
-            Storyboard elapse = new Storyboard();
-            elapse.Children.Add(elapseBackground);
-            elapse.Children.Add(elapseText);
+            Storyboard fade = new Storyboard();
+            fade.Children.Add(fadeBackground);
+            fade.Children.Add(fadeText);
             // With 4 cells per row, the header starts at 0 ms and the first item row starts at 48
             // ms.
-            elapse.BeginTime = new TimeSpan(0, 0, 0, 0, _currentCell * 12); 
+            fade.BeginTime = new TimeSpan(0, 0, 0, 0, _currentCell * 12); 
 
-            _storyboards.Add(elapse);
-            elapse.Begin();
+            _storyboards.Add(fade);
+            fade.Begin();
 
             _currentCell++;
         }

@@ -593,7 +593,7 @@ namespace SpaceAce
             if (isnew)
             {
                 j.CanElementMove += new GameVisualEventHandler(Junk_CanElementMove);
-                j.RemoveElement += new GameVisualEventHandler(c_RemoveElement);
+                j.RemoveElement += new GameVisualEventHandler(visual_RemoveElement);
                 this.GameBoard.Children.Add(j);
             }
         }
@@ -605,7 +605,7 @@ namespace SpaceAce
             int dropTime = 90 - Common.LevelNo;
             double shove = 0;
             double startY = 0;
-            double targY = 0;
+            double targX = 0;
             int entryTime = 100;
             bool isnew = false;
 
@@ -687,7 +687,7 @@ namespace SpaceAce
 
             if (right)
             {
-                targY = -200;
+                targX = -200;
                 startY = shove + 30 + Common.Random.Next(Common.LevelNo);
                 w.TargetZValue = 10;
                 w.TargetDirection = 1;
@@ -697,7 +697,7 @@ namespace SpaceAce
             }
             else
             {
-                targY = this.GameBoard.Width - 1;
+                targX = this.GameBoard.Width - 1;
                 startY = shove + 40 + Common.Random.Next(Common.LevelNo);
                 w.TargetZValue = 11;
                 w.TargetDirection = -1;
@@ -711,7 +711,7 @@ namespace SpaceAce
             }
 
             w.z = 1;
-            w.Direction = new Point((targY - w.x) / entryTime, (startY - w.y) / entryTime);
+            w.Direction = new Point((targX - w.x) / entryTime, (startY - w.y) / entryTime);
             w.TicksTillBegin = entryTime;
             w.Type = type;
             w.DropTime = dropTime;
@@ -721,7 +721,7 @@ namespace SpaceAce
             {
                 w.CanElementMove += new GameVisualEventHandler(DropShip_CanElementMove);
                 w.DoDrop += new GameVisualEventHandler(DropShip_DoDrop);
-                w.RemoveElement += new GameVisualEventHandler(c_RemoveElement);
+                w.RemoveElement += new GameVisualEventHandler(visual_RemoveElement);
                 w.CharacterDied += new GameVisualEventHandler(DropShip_CharacterDied);
                 this.GameBoard.Children.Add(w);
             }
@@ -733,7 +733,7 @@ namespace SpaceAce
         {
             DropShip dr1 = (DropShip)sender;
             this._dropships.Remove(dr1);
-            c_RemoveElement(sender, e);
+            visual_RemoveElement(sender, e);
 
             this.PlaySound("exp1.mp3");
             this.CreateExplosionLine(dr1.x, dr1.y, 1.1, 4, 30);
@@ -748,7 +748,7 @@ namespace SpaceAce
             }
         }
 
-        private void c_RemoveElement(object sender, GameVisualEventArgs e)
+        private void visual_RemoveElement(object sender, GameVisualEventArgs e)
         {
             if (sender is Bonus)
             {
@@ -805,7 +805,7 @@ namespace SpaceAce
                         {
                             exp = new Explosion("images/Flame", 6, 5);
                             exp.Type = ExplosionType.Sun;
-                            exp.RemoveElement += new GameVisualEventHandler(c_RemoveElement);
+                            exp.RemoveElement += new GameVisualEventHandler(visual_RemoveElement);
                             this.GameBoard.Children.Add(exp);
                         }
                     }
@@ -821,7 +821,7 @@ namespace SpaceAce
                         {
                             exp = new Explosion("images/Spark", 4, 5);
                             exp.Type = ExplosionType.Earth;
-                            exp.RemoveElement += new GameVisualEventHandler(c_RemoveElement);
+                            exp.RemoveElement += new GameVisualEventHandler(visual_RemoveElement);
                             this.GameBoard.Children.Add(exp);
                         }
                     }
@@ -872,7 +872,7 @@ namespace SpaceAce
             else
             {
                 b = new Bonus(value, ticks);
-                b.RemoveElement += new GameVisualEventHandler(c_RemoveElement);
+                b.RemoveElement += new GameVisualEventHandler(visual_RemoveElement);
                 this.GameBoard.Children.Add(b);
             }
             b.x = v.x + ((v.Width - b.TextWidth) * 0.5);
@@ -998,7 +998,7 @@ namespace SpaceAce
 
         private bool HitTestJunkAgainstShips(Junk j)
         {
-            bool itworked = false;
+            bool hit = false;
             for (int p = this._dropships.Count - 1; p >= 0; p--)
             {
                 if (!this._dropships[p].IsDead && !this._dropships[p].IsEntering && this._dropships[p].HitTest(j))
@@ -1008,13 +1008,13 @@ namespace SpaceAce
                     this.PlaySound("exp2.mp3");
                     this.CreateExplosion(j.x, j.y - 30, 0, 1);
                     this._dropships[p].WeaponHit(j.Strength * 15.0);
-                    itworked = true;
+                    hit = true;
                     CreateBonus(j, j.Value, 1.0, 40);
                     break;
                 }
             }
 
-            return itworked;
+            return hit;
         }
 
         private void DropShip_CanElementMove(object sender, GameVisualEventArgs e)

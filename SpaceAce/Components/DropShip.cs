@@ -25,7 +25,7 @@ namespace SpaceAce.Components
         double _targetHP = 1.0;
         bool _isEntering = true;
         private HealthBar _health;
-        double _x;
+        double _healthBarOffset;
         public bool IsEntering
         {
             get { return _isEntering; }
@@ -55,7 +55,7 @@ namespace SpaceAce.Components
         /// repeated calls just refill it to full and hide it until DoneEntering.
         /// </summary>
         public void SetHealthBar(double xPos) {
-            _x = xPos;
+            _healthBarOffset = xPos;
             if (_health == null) {
                 _health = new HealthBar();
                 this.Children.Add(_health);
@@ -127,7 +127,7 @@ namespace SpaceAce.Components
             if (_health != null) {
                 UpdateHealth();
 
-                Canvas.SetLeft(_health, x + _x);
+                Canvas.SetLeft(_health, x + _healthBarOffset);
                 Canvas.SetTop(_health, y);
                 _health.Update();
             }

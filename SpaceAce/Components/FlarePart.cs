@@ -46,11 +46,11 @@ namespace SpaceAce.Components {
             _targetY = newY;
             _delay = _baseDelay;
 
-            double chantgeX = newX - _translate.X;
-            double chantgeY = newY - _translate.Y;
+            double changeX = newX - _translate.X;
+            double changeY = newY - _translate.Y;
             if (_delay > 0) {
-                _offsetX = chantgeX / _delay;
-                _offsetY = chantgeY / _delay;
+                _offsetX = changeX / _delay;
+                _offsetY = changeY / _delay;
             }
             else {
                 _offsetX = 0;

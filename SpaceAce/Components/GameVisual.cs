@@ -665,8 +665,8 @@ namespace SpaceAce.Components
 				Visibility = visible,
 			};
 
-            i.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(img1_ImageFailed);
-            i.ImageOpened += new EventHandler<RoutedEventArgs>(bitmap_ImageOpened);
+            i.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(image_ImageFailed);
+            i.ImageOpened += new EventHandler<RoutedEventArgs>(image_ImageOpened);
 
 			if(!prepend)
 			{
@@ -680,7 +680,7 @@ namespace SpaceAce.Components
 			return i;
 		}
 
-		void img1_ImageFailed(object sender, ExceptionRoutedEventArgs e)
+		void image_ImageFailed(object sender, ExceptionRoutedEventArgs e)
 		{
 			
 		}
@@ -721,7 +721,7 @@ namespace SpaceAce.Components
 
 		#region Events
 
-		private void bitmap_ImageOpened(object sender, RoutedEventArgs e)
+		private void image_ImageOpened(object sender, RoutedEventArgs e)
 		{
 			Image image = (Image)sender;
 

@@ -12,7 +12,7 @@ namespace SpaceAce.Components
 
         private int _damageCounter;
         private HealthBar _health = null;
-        private double _x;
+        private double _healthBarOffset;
 
         private double _hp = 1.0, _targetHP = 1.0;
         public double HP { get { return _hp; } }
@@ -48,7 +48,7 @@ namespace SpaceAce.Components
         /// </summary>
         public void SetHealthBar(double xPos)
         {
-            _x = xPos;
+            _healthBarOffset = xPos;
             _health = new HealthBar();
             _health.Value = 1.0;
 
@@ -107,7 +107,7 @@ namespace SpaceAce.Components
             {
                 _health.Value = _hp;
 
-                Canvas.SetLeft(_health, x + _x);
+                Canvas.SetLeft(_health, x + _healthBarOffset);
                 Canvas.SetTop(_health, y);
 
                 _health.Update();

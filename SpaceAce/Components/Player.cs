@@ -39,14 +39,14 @@ namespace SpaceAce.Components
 
             for (i = 0; i < 20; i++)
             {
-                System.Windows.Controls.Image implosion = new System.Windows.Controls.Image
+                System.Windows.Controls.Image flareImage = new System.Windows.Controls.Image
                 {
                     Source = new BitmapImage(new Uri("images/flare.png", UriKind.Relative)),
                     Stretch = Stretch.None
                 };
 
                 // The second argument grows by 2 per part, from 0 to 38.
-                FlarePart flare = new FlarePart(implosion, i * 2 );
+                FlarePart flare = new FlarePart(flareImage, i * 2 );
                 flare.initPosition(x + x_offset, y + y_offset);
                 Flare1.Add(flare);
                 Children.Insert(0, flare.Visual);
@@ -54,13 +54,13 @@ namespace SpaceAce.Components
 
             for (i = 0; i < 20; i++)
             {
-                System.Windows.Controls.Image implosion = new System.Windows.Controls.Image
+                System.Windows.Controls.Image flareImage = new System.Windows.Controls.Image
                 {
                     Source = new BitmapImage(new Uri("images/flare.png", UriKind.Relative)),
                     Stretch = Stretch.None
                 };
 
-                FlarePart flare = new FlarePart(implosion, i * 2);
+                FlarePart flare = new FlarePart(flareImage, i * 2);
                 flare.initPosition(x + x_offset, y + y_offset);
                 Flare2.Add(flare);
                 Children.Insert(0, flare.Visual);
