@@ -12,9 +12,7 @@ namespace SpaceAce
             this.Startup += this.Application_Startup;
             this.Exit += this.Application_Exit;
             this.UnhandledException += this.Application_UnhandledException;
-            System.Windows.Interop.SilverlightHost host = System.Windows.Application.Current.Host;
-            System.Windows.Interop.Settings settings = host.Settings;
-            settings.MaxFrameRate = 60;
+            Application.Current.Host.Settings.MaxFrameRate = 60;
             this.InitializeComponent();
         }
         private void Application_Startup(object sender, StartupEventArgs e)

@@ -478,8 +478,7 @@ namespace SpaceAce
 
         private int GetJunkNo(int top)
         {
-            int i = Common.Random.Next(top) + 1;
-            return i;
+            return Common.Random.Next(top) + 1;
         }
 
         private void CreateJunk(DropShip parent)
@@ -601,7 +600,7 @@ namespace SpaceAce
         private void CreateDropShip(DropShipType type, bool right)
         {
             DropShip w = null;
-            double speedMod = ((double)Common.LevelNo * 0.02) + 1.0;
+            double speedMod = (Common.LevelNo * 0.02) + 1.0;
             int dropTime = 90 - Common.LevelNo;
             double shove = 0;
             double startY = 0;

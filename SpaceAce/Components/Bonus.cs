@@ -60,7 +60,7 @@ namespace SpaceAce.Components
                 }
 
                 // Fades linearly over the last 10 ticks; at 4 ticks left the opacity is 0.4.
-                if (_ticksTillGone <= 10) _main.Opacity = (double)_ticksTillGone * (1.0 / 10.0);
+                if (_ticksTillGone <= 10) _main.Opacity = _ticksTillGone * (1.0 / 10.0);
 
                 // The label drifts upward by one pixel per tick.
                 y--;

@@ -245,10 +245,8 @@ namespace SpaceAce.Components
 			for(int m = 0; m < 4; m++)
 			{
 				model = new Point(pos.X, pos.Y); // Propose new position to model
-				Point temp = new Point(dir.X * .25, dir.Y * .25);
-				
-				model.X += temp.X; // Apply new position to model
-				model.Y += temp.Y; // Apply new position to model
+				model.X += dir.X * .25; // Apply new position to model
+				model.Y += dir.Y * .25; // Apply new position to model
 				
 				args = new GameVisualEventArgs(model);
 				args.Direction = dir;
@@ -260,9 +258,7 @@ namespace SpaceAce.Components
 
 				if(!args.Cancel) // Client code said it's ok
 				{
-					bool checkMovement = CheckPosition(model, 1);
-
-					if(checkMovement == true) // We can move there
+					if(CheckPosition(model, 1)) // We can move there
 					{
 						pos = new Point(model.X, model.Y);
 			            // Rotation is applied only once a proposed position has been accepted.

@@ -540,7 +540,7 @@ namespace SpaceAce.Components
             }
             else
             {
-            	size = new Size((double)(element as UIElement).GetValue(FrameworkElement.ActualWidthProperty), (double)(element as UIElement).GetValue(FrameworkElement.ActualHeightProperty));
+            	size = new Size((double)element.GetValue(FrameworkElement.ActualWidthProperty), (double)element.GetValue(FrameworkElement.ActualHeightProperty));
 			}
 
 			return HitTest(pos, size, startPointIndex, length);

@@ -153,8 +153,7 @@ namespace SpaceAce.Components
             if (_ticksAlive > 0)
             {
                 _ticksAlive--;
-                double q = (10 - _ticksAlive) * 0.1;
-                _main.Opacity = q;
+                _main.Opacity = (10 - _ticksAlive) * 0.1;
             }
         }
     }

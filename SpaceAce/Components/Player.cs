@@ -124,16 +124,13 @@ namespace SpaceAce.Components
                 double x_offset = 8;
                 double y_offset = 18;
 
-                double _x = x;
-                double _y = y;
-
                 // Both lists have the same count, so one index serves both trails. Part i sits i *
                 // 0.6 lower, so part 19 is 11.4 below part 0; the second trail is 59 to the right
                 // of the first.
                 for (i = 0; i < Flare1.Count; i++)
                 {
-                    Flare1[i].MoveTo(_x + x_offset, _y + y_offset + i * 0.6);
-                    Flare2[i].MoveTo(_x + x_offset + 59, _y + y_offset + i * 0.6);
+                    Flare1[i].MoveTo(x + x_offset, y + y_offset + i * 0.6);
+                    Flare2[i].MoveTo(x + x_offset + 59, y + y_offset + i * 0.6);
                 }
             }
         }
