@@ -28,7 +28,7 @@ public static class ScanModelMerge
                 // Each part's root hangs under the new root and keeps its name as the drive node.
                 int parent = part.Parent[i] < 0 ? rootIndex : map[part.Parent[i]];
                 // Depth grows by one under the new root and is capped at 255, the byte limit.
-                byte depth = (byte)Math.Min(255, part.Depth[i] + 1);
+                byte depth = (byte)Math.Min(byte.MaxValue, part.Depth[i] + 1);
                 map[i] = root.AddNode(parent, part.GetName(i), part.OwnLogical[i], part.OwnOnDisk[i],
                     (NodeFlags)part.Flags[i], depth, part.Mtime[i]);
             }

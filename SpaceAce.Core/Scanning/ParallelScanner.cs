@@ -47,7 +47,7 @@ public sealed class ParallelScanner : IScanner
         var volume = VolumeInfo.For(rootPath);
         long cluster = volume.ClusterSize;
         bool native = volume.IsNtfs; // NT path trick is NTFS-specific
-        int rootNode = model.AddNode(-1, rootPath, 0, 0, NodeFlags.Directory, 0, int.MinValue);
+        int rootNode = model.AddNode(-1, rootPath, 0, 0, NodeFlags.Directory, 0, ScanModel.UnknownMtime);
 
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var token = stop.Token;
@@ -113,7 +113,7 @@ public sealed class ParallelScanner : IScanner
                         if (err != 0 && ScanErrorCodes.Classify(err) == ScanRootProblem.AccessDenied)
                             Interlocked.Increment(ref denied);
 
-                        int childDepth = Math.Min(job.Depth + 1, 255);
+                        int childDepth = Math.Min(job.Depth + 1, byte.MaxValue);
 
                         foreach (var e in entries)
                         {
