@@ -497,27 +497,27 @@ namespace SpaceAce
             {
                 case DropShipType.Saucer:
                     {
-                        int s = 1;
+                        int frames = 1;
                         i = GetJunkNo(6);
                         switch (i)
                         {
                             case 1:
-                                s = 2;
+                                frames = 2;
                                 break;
                             case 2:
-                                s = 2;
+                                frames = 2;
                                 break;
                             case 3:
-                                s = 1;
+                                frames = 1;
                                 break;
                             case 4:
-                                s = 3;
+                                frames = 3;
                                 break;
                             case 5:
-                                s = 2;
+                                frames = 2;
                                 break;
                             case 6:
-                                s = 1;
+                                frames = 1;
                                 break;
                         }
 
@@ -531,7 +531,7 @@ namespace SpaceAce
                         }
                         else
                         {
-                            j = new Junk("images/JunkB" + i.ToString(), s);
+                            j = new Junk("images/JunkB" + i.ToString(), frames);
                             isnew = true;
                         }
                         break;
