@@ -160,15 +160,15 @@ namespace SpaceAce.Components
 
             if (xDiff < yDiff)
             {
-                length = ((float)xDiff * 1.4) + (yDiff - xDiff);
+                length = (xDiff * 1.4) + (yDiff - xDiff);
             }
             else if (yDiff < xDiff)
             {
-                length = ((float)yDiff * 1.4) + (xDiff - yDiff);
+                length = (yDiff * 1.4) + (xDiff - yDiff);
             }
             else
             {
-                length = (float)xDiff * 1.4;
+                length = xDiff * 1.4;
             }
 
             return length;

@@ -536,7 +536,7 @@ namespace SpaceAce.Components
 			if(element is GameVisual)
 			{				
 				pos = new Point((element as GameVisual).x, (element as GameVisual).y); // Game visuals are placed by their translate transform
-			    size = new Size((double)(element as GameVisual).GetValue(Canvas.WidthProperty), (double)(element as GameVisual).GetValue(Canvas.HeightProperty));
+			    size = new Size((double)element.GetValue(Canvas.WidthProperty), (double)element.GetValue(Canvas.HeightProperty));
             }
             else
             {
